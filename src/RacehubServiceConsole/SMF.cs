@@ -198,10 +198,10 @@ namespace RacehubServiceConsole {
                 header[offset++] = (byte)this.backwardsCompatibleVersion.Minor;
                 header[offset++] = (byte)this.backwardsCompatibleVersion.Build;
                 header[offset++] = (byte)this.backwardsCompatibleVersion.Revision;
-                var chunk = BitConverter.GetBytes(SMF.SMF_RunningProcs.maxNameLength);
+                var chunk = BitConverter.GetBytes(maxNameLength);
                 Array.Copy(chunk, 0, header, offset, chunk.Length);
                 offset += 4;
-                chunk = BitConverter.GetBytes(SMF.SMF_RunningProcs.maxTaskLength);
+                chunk = BitConverter.GetBytes(maxTaskLength);
                 Array.Copy(chunk, 0, header, offset, chunk.Length);
                 offset += 4;
 
@@ -236,10 +236,10 @@ namespace RacehubServiceConsole {
                 // The count takes 4 bytes, then each name gets a fixed 64-byte slot. Names past
                 // 1024 are dropped.
                 byte[] outArray =
-                    new byte[(4) + (Math.Min(procNames.Count, SMF.SMF_RunningProcs.maxTaskLength) * SMF.SMF_RunningProcs.maxNameLength)];
+                    new byte[4 + (Math.Min(procNames.Count, maxTaskLength) * maxNameLength)];
 
                 int numRows;
-                if (procNames.Count > SMF.SMF_RunningProcs.maxTaskLength) numRows = SMF.SMF_RunningProcs.maxTaskLength;
+                if (procNames.Count > maxTaskLength) numRows = maxTaskLength;
                 else numRows = procNames.Count;
 
                 var numRowsBytes = BitConverter.GetBytes(numRows);
@@ -251,13 +251,13 @@ namespace RacehubServiceConsole {
                     
                     // Names longer than 64 bytes (32 UTF-16 chars) are cut off. Shorter ones are
                     // zero-padded by the fresh array. The offset always advances by a whole slot.
-                    if (nameBytes.Length > SMF.SMF_RunningProcs.maxNameLength) {
-                        Array.Copy(nameBytes, 0, outArray, offset, SMF.SMF_RunningProcs.maxNameLength);
-                        offset += SMF.SMF_RunningProcs.maxNameLength;
+                    if (nameBytes.Length > maxNameLength) {
+                        Array.Copy(nameBytes, 0, outArray, offset, maxNameLength);
+                        offset += maxNameLength;
                     }
                     else {
                         Array.Copy(nameBytes, 0, outArray, offset, nameBytes.Length);
-                        offset += SMF.SMF_RunningProcs.maxNameLength;
+                        offset += maxNameLength;
                     }
                 }
 
@@ -294,8 +294,8 @@ namespace RacehubServiceConsole {
                 // Parity only: 1 means the service is mid-write.
                 serviceState %= 2;
 
-                var version = new System.Version(header[offset++], header[offset++], header[offset++], header[offset++]);
-                var backVersion = new System.Version(header[offset++], header[offset++], header[offset++], header[offset++]);
+                var version = new Version(header[offset++], header[offset++], header[offset++], header[offset++]);
+                var backVersion = new Version(header[offset++], header[offset++], header[offset++], header[offset++]);
                 var StringTableMaxStrLength = BitConverter.ToInt32(header, 8);
                 var MaxArrayLength = BitConverter.ToInt32(header, 12);
                 byte raceHubState = header[offsetRaceHubState];
