@@ -309,7 +309,7 @@ namespace RacehubServiceConsole {
                 for (int x = 0; x < arrayLength; x++) {
                     // Each slot is padded with zeros, so trailing NUL chars are removed after
                     // decoding.
-                    string str = Encoding.Unicode.GetString(header, x * StringTableMaxStrLength, StringTableMaxStrLength).Trim(new char[] { (char)0x00 });
+                    string str = Encoding.Unicode.GetString(header, x * StringTableMaxStrLength, StringTableMaxStrLength).Trim('\0');
                     output.Add(str);
                 }
 
