@@ -208,7 +208,6 @@ namespace RacehubServiceConsole {
                 // Odd value marks the service as busy until the first full write finishes. Bytes
                 // 16 and 18-21 stay zero in this buffer.
                 header[this.offsetState] = 0x01;
-                offset++;
 
                 this.ViewStr.Position = 0;
                 this.ViewStr.Write(header, 0, header.Length);
