@@ -308,8 +308,7 @@ namespace RacehubServiceConsole {
                 for (int x = 0; x < arrayLength; x++) {
                     // Each slot is padded with zeros, so trailing NUL chars are removed after
                     // decoding.
-                    string str = Encoding.Unicode.GetString(header, x * StringTableMaxStrLength, StringTableMaxStrLength).Trim('\0');
-                    output.Add(str);
+                    output.Add(Encoding.Unicode.GetString(header, x * StringTableMaxStrLength, StringTableMaxStrLength).Trim('\0'));
                 }
 
                 return output;
